@@ -1,0 +1,31 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text.Json;
+using Microsoft.Win32.SafeHandles;
+
+namespace DalteTro.NativePeerIdentity
+{
+    // Keeps the verified installation files open until disposed.
+    public sealed class VerifiedInstallation : IDisposable
+    {
+        /// <summary>
+        /// Owned after construction; Dispose closes every stream and empties the list, so a second
+        /// Dispose does nothing.
+        /// </summary>
+        private readonly List<FileStream> held;
+
+        internal VerifiedInstallation(List<FileStream> files, string ownerSid)
+        {
+            held = files;
+            OwnerSid = ownerSid;
+        }
+
+        public string OwnerSid { get; }
+
+        public void Dispose()
+        {
+            foreach (var file in held) file.Dispose();
+            held.Clear();
+        }
+    }
+}
