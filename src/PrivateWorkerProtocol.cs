@@ -83,12 +83,15 @@ public sealed class OwnerBridgeProcess : IDisposable
     {
         await ready.Task.WaitAsync(cancellation).ConfigureAwait(false);
         if (failed.Task.IsCompleted) throw new ShieldBrokenException("worker");
-        // This check and the TryAdd below are not atomic, so concurrent callers can briefly exceed
-        // 16 pending calls.
-        if (calls.Count >= 16) throw new IOException("Worker request limit");
         var callId = Guid.NewGuid().ToString("N");
         var pending = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (!calls.TryAdd(callId, pending)) throw new IOException("Worker correlation failed");
+        // The check and the add are made under one lock, so concurrent callers never exceed 16
+        // pending calls.
+        lock (calls)
+        {
+            if (calls.Count >= 16) throw new IOException("Worker request limit");
+            if (!calls.TryAdd(callId, pending)) throw new IOException("Worker correlation failed");
+        }
         try
         {
             try { await Send(new { type="verified-request", callId, connectionId=request.ConnectionId,

@@ -55,6 +55,10 @@ namespace DalteTro.NativePeerIdentity
             return "DalteTro.Agent.Codex." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ownerSid)))[..16].ToLowerInvariant();
         }
 
+        // The host's protected state: "state" beside the program's library.
+        public static string StateDirectory()
+            => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(typeof(ShieldHostEntry).Assembly.Location))!, "state");
+
         public static async Task<int> RunAsync(Stream browserInput, Stream browserOutput, CancellationToken stop)
         {
             var manifest = ShieldReleaseManifest.Production;
@@ -62,7 +66,7 @@ namespace DalteTro.NativePeerIdentity
             var library = typeof(ShieldHostEntry).Assembly.Location;
             if (string.IsNullOrEmpty(library)) throw new SecurityException("Host library unavailable");
             var directory = Path.GetDirectoryName(Path.GetFullPath(library))!;
-            var state = Path.Combine(directory, "state");
+            var state = StateDirectory();
             using var verified = VerifyInstallation(manifest, hostImage, library, state);
             using var agent = new PinnedOwnerBundle(Path.Combine(directory, "bridge"), manifest.BridgeBundleSha256);
             // Only enrolled agents may reach the broker.

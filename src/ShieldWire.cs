@@ -8,6 +8,11 @@ namespace DalteTro.NativePeerIdentity
 {
     public sealed record VerifiedPipeRequest(string ConnectionId, AttestedAgent Peer, JsonElement Request);
 
+    /// <summary>
+    /// A pipe client whose AppContainer package SID is attested to AgentId and whose user is the owner.
+    /// </summary>
+    public sealed record AttestedAgent(string AgentId, string AppContainerSid, string OwnerSid);
+
     public static class AgentWire
     {
         public const int RequestLimit = 16384;

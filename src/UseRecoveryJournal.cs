@@ -8,6 +8,8 @@ namespace DalteTro.NativePeerIdentity
     // A marker file records a use in progress until Resolve deletes it.
     public sealed class UseRecoveryJournal
     {
+        internal const string AgentIdRule = "\\A[a-z0-9][a-z0-9-]{2,62}\\z";
+
         private readonly string marker;
 
         public UseRecoveryJournal(string protectedDirectory, string agentId)
@@ -15,7 +17,7 @@ namespace DalteTro.NativePeerIdentity
             var owner = OwnerIdentity.RequireOwnerSid();
             // Agent id is 3 to 63 characters of lowercase letters, digits and hyphens, starting
             // with a letter or digit, so it cannot add path separators to the marker name.
-            if (!Regex.IsMatch(agentId, "\\A[a-z0-9][a-z0-9-]{2,62}\\z"))
+            if (!Regex.IsMatch(agentId, AgentIdRule))
                 throw new SecurityException("Invalid agent registration");
             var directory = Path.GetFullPath(protectedDirectory);
             // Every ancestor up to the root is checked, so no directory on the path can be a link
