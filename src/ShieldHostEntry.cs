@@ -1,12 +1,7 @@
 using System.IO;
-using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text;
-using System.Text.Json;
 
 namespace DalteTro.NativePeerIdentity
 {

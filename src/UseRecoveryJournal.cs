@@ -1,6 +1,5 @@
 using System.IO;
 using System.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
 namespace DalteTro.NativePeerIdentity

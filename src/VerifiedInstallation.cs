@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
 using System.IO;
-using System.Text.Json;
-using Microsoft.Win32.SafeHandles;
 
 namespace DalteTro.NativePeerIdentity
 {
