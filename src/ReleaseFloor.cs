@@ -18,17 +18,17 @@ namespace DalteTro.NativePeerIdentity
         public static void Enforce(string protectedStateDirectory, ulong signedRelease)
         {
             // Named mutex serializes verify → raise → publish across processes.
-            using var release = new Mutex(false, @"LocalDalteTro.ReleaseFloor");
+            using var mutex = new Mutex(false, @"LocalDalteTro.ReleaseFloor");
             // An abandoned mutex is still acquired by this thread, so the work goes on and
             // ReleaseMutex below stays valid.
-            try { release.WaitOne(); } catch (AbandonedMutexException) { /* prior holder died; proceed */ }
+            try { mutex.WaitOne(); } catch (AbandonedMutexException) { /* prior holder died; proceed */ }
             try
             {
                 EnforceLocked(protectedStateDirectory, signedRelease);
             }
             finally
             {
-                release.ReleaseMutex();
+                mutex.ReleaseMutex();
             }
         }
 

@@ -11,7 +11,7 @@ public sealed class SandboxedProcess : IDisposable
     private readonly SafeFileHandle process, job;
     public uint ProcessId { get; }
     public string PackageSid { get; }
-    internal SandboxedProcess(SafeFileHandle p, SafeFileHandle j, uint id, string sid) { process = p; job = j; ProcessId = id; PackageSid = sid; }
+    internal SandboxedProcess(SafeFileHandle process, SafeFileHandle job, uint processId, string packageSid) { this.process = process; this.job = job; ProcessId = processId; PackageSid = packageSid; }
     public uint Wait(int milliseconds)
     {
         // 258 is WAIT_TIMEOUT and 0 is WAIT_OBJECT_0; any other result is treated as a failure. A

@@ -63,7 +63,7 @@ namespace DalteTro.NativePeerIdentity
             var directory = Path.GetDirectoryName(Path.GetFullPath(library))!;
             var state = StateDirectory();
             using var verified = VerifyInstallation(manifest, hostImage, library, state);
-            using var agent = new PinnedOwnerBundle(Path.Combine(directory, "bridge"), manifest.BridgeBundleSha256);
+            using var bridge = new PinnedOwnerBundle(Path.Combine(directory, "bridge"), manifest.BridgeBundleSha256);
             // Only enrolled agents may reach the broker.
             var enrolled = AgentRegistry.List(state);
             // With no enrolled agent the host stops instead of serving an empty allow list.
@@ -72,7 +72,7 @@ namespace DalteTro.NativePeerIdentity
             // ToDictionary throw.
             var attestations = enrolled.ToDictionary(a => a.PackageSid, a => a.AgentId, StringComparer.OrdinalIgnoreCase);
             await WindowsBrokerHost.RunAsync(
-                agent,
+                bridge,
                 "node.exe",
                 "src/isolated-owner-worker.mjs",
                 attestations,
