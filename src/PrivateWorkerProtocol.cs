@@ -49,7 +49,7 @@ public sealed class OwnerBridgeProcess : IDisposable
         foreach (var pin in registrations) pinned.Add(new { path = pin.Key, sha256 = pin.Value });
         // Blocks the constructor until the initialise frame is written. If that write fails, the
         // worker is disposed rather than left running.
-        try { Send(new { type = "initialise", ownerSid = ownerSid, pinnedGrants = pinned }, shutdown.Token).GetAwaiter().GetResult(); }
+        try { Send(new { type = "initialise", ownerSid, pinnedGrants = pinned }, shutdown.Token).GetAwaiter().GetResult(); }
         catch { Dispose(); throw; }
     }
 
@@ -116,8 +116,8 @@ public sealed class OwnerBridgeProcess : IDisposable
     private async Task Send(object message, CancellationToken cancellation)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(message);
-        // 262144 bytes (256 KiB) matches the read-side limit in ReadLoop.
-        var frame = AgentWire.Frame(payload, 262144);
+        // The limit matches the read-side limit in ReadLoop.
+        var frame = AgentWire.Frame(payload, AgentWire.ResponseLimit);
         // The lock keeps frames from concurrent senders from interleaving on stdin.
         await writeLock.WaitAsync(cancellation).ConfigureAwait(false);
         try { await process.StandardInput.BaseStream.WriteAsync(frame, cancellation).ConfigureAwait(false); await process.StandardInput.BaseStream.FlushAsync(cancellation).ConfigureAwait(false); }
@@ -136,7 +136,7 @@ public sealed class OwnerBridgeProcess : IDisposable
                 var length = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(header);
                 // Lengths of 0 or 1 cannot hold a JSON object, and anything over 256 KiB is
                 // refused before allocating.
-                if (length < 2 || length > 262144) throw new System.Security.SecurityException("Private frame refused");
+                if (length < 2 || length > AgentWire.ResponseLimit) throw new System.Security.SecurityException("Private frame refused");
                 var bytes = new byte[length];
                 await stream.ReadExactlyAsync(bytes, shutdown.Token).ConfigureAwait(false);
                 // The decoder throws on invalid UTF-8 instead of substituting characters.

@@ -82,7 +82,7 @@ namespace DalteTro.NativePeerIdentity
             // A message that ends right after the header carries no body; the length must also lie
             // within the caller's limit.
             if (length < 2u || length > limit || pipe.IsMessageComplete) throw new SecurityException("Invalid frame length");
-            var body = new byte[(int)length];
+            var body = new byte[length];
             await ReadExactMessagePart(pipe, body, cancellation).ConfigureAwait(false);
             // Each pipe message must carry exactly one frame, so bytes left after the declared
             // length are refused.
